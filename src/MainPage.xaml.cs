@@ -363,13 +363,13 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 if (!deviceConnectionState)
                 {
                     deviceConnectionState = true;
-                    BtnConnect.IsEnabled = true;
-                    BluetoothButton.IsEnabled = true;
-                    Button_Switch.IsEnabled = true;
-                    Button_Picker.IsEnabled = true;
-                    ComboBox_Device_Model.IsEnabled = true;
-                    ComboBox_Time_Source.IsEnabled = true;
-                    ComboBox_Save_Cycle.IsEnabled = true;
+                    BtnConnect.IsEnabled = false;
+                    BluetoothButton.IsEnabled = false;
+                    Button_Switch.IsEnabled = false;
+                    Button_Picker.IsEnabled = false;
+                    ComboBox_Device_Model.IsEnabled = false;
+                    ComboBox_Time_Source.IsEnabled = false;
+                    ComboBox_Save_Cycle.IsEnabled = false;
                     Log_List("Device now reachable");
                 }
             }
@@ -950,16 +950,16 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
             }
             else
             {
-                // The first bad memory frame is not logged. Only the second and later ones are.
-                // The nested check reads measure_error_count, which this mode never increases.
+                // The first bad memory frame is not logged. The second to ninth in a row are, and
+                // the tenth resets the session.
                 memory_error_count++;
-                if (memory_error_count >= 2)
+                if (memory_error_count >= 2 && memory_error_count < 10)
                 {
                     Log_List("Error - Data entered is incorrect");
                 }
                 else
                 {
-                    if (measure_error_count >= 10)
+                    if (memory_error_count >= 10)
                     {
                         Set_Default();
                         var ignored = await new MessageDialog("Please check your device settings or mode.", "Data entered is incorrect").ShowAsync();
@@ -1187,7 +1187,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 if (status == FileUpdateStatus.Complete)
                 {
                     TextBox_File.Text = file.Name;
-                    IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite);
+                    using (IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite))
                     using (IOutputStream outStream = raStream.GetOutputStreamAt(0))
                     {
                         using (var dataWriter = new DataWriter(outStream))
@@ -1209,7 +1209,6 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                             await outStream.FlushAsync();
                         }
                     }
-                    raStream.Dispose();
                     Log_List("File has been created: " + file.Name);
                 }
                 else
@@ -1317,7 +1316,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                     }
                     // Writing starts at offset 0 and rewrites the header followed by every row.
                     // Nothing is appended. Any exception is reported as a file-in-use error.
-                    IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite);
+                    using (IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite))
                     using (IOutputStream outStream = raStream.GetOutputStreamAt(0))
                     {
                         using (var dataWriter = new DataWriter(outStream))
@@ -1343,8 +1342,6 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                             await outStream.FlushAsync();
                         }
                     }
-                    raStream.Dispose();
-                    raStream = null;
                 }
                 catch
                 {
@@ -1401,7 +1398,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                     }
 
                     isSaved = true;
-                    IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite);
+                    using (IRandomAccessStream raStream = await file.OpenAsync(FileAccessMode.ReadWrite))
                     using (IOutputStream outStream = raStream.GetOutputStreamAt(0))
                     {
                         using (var dataWriter = new DataWriter(outStream))
@@ -1427,8 +1424,6 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                             await outStream.FlushAsync();
                         }
                     }
-                    raStream.Dispose();
-                    raStream = null;
                 }
                 catch
                 {
