@@ -415,7 +415,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
         {
             try
             {
-                bool error_flag = false;
+                bool frame_found = false;
                 string[] temp = null;
                 string[] out_str;
                 hexString = string.Empty;
@@ -444,12 +444,12 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                             // length.
                             temp = RotateArrayRight(out_str, 16-i);
                             Measure_Data_Parse(temp);
-                            error_flag = true;
+                            frame_found = true;
                             break;
                         }
 
                     }
-                    if (!error_flag)
+                    if (!frame_found)
                     {
                         isCorrect = false;
                         Measure_UI_Update();
@@ -809,7 +809,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
         {
             try
             {
-                bool error_flag = false;
+                bool frame_found = false;
                 string[] temp = null;
                 string[] out_str;
                 hexString = string.Empty;
@@ -829,12 +829,12 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                         {
                             temp = RotateArrayRight(out_str, 16 - i);
                             Memory_Data_Parse(temp);
-                            error_flag = true;
+                            frame_found = true;
                             break;
                         }
 
                     }
-                    if (!error_flag)
+                    if (!frame_found)
                     {
                         isCorrect = false;
                         Memory_UI_Udate();
