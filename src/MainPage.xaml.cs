@@ -217,7 +217,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
         {
             if (command.Label == "Open settings")
             {
-                var success = await Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
+                await Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
                 Set_Default();
             }
             else
@@ -237,7 +237,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 }
                 else
                 {
-                    var ignored = await new MessageDialog(
+                    await new MessageDialog(
                     "The application was not granted access, or the device is currently in use by another application.",
                     "Unable to access device").ShowAsync();
                 }
@@ -250,7 +250,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 // Handle the error or explain it to the user that the package requires
                 // the DeviceCapability to access the device.
                 Log_List(ex.Message);
-                var ignored = await new MessageDialog("Chosen device does not support, choose another one.", "Device not support").ShowAsync();
+                await new MessageDialog("Chosen device does not support, choose another one.", "Device not support").ShowAsync();
             }
         }
 
@@ -274,7 +274,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 catch (Exception ex)
                 {
                     Log_List(ex.Message);
-                    var ignored = await new MessageDialog("Please check your device settings", "Unable to establish connection").ShowAsync();
+                    await new MessageDialog("Please check your device settings", "Unable to establish connection").ShowAsync();
                 }
 
                 if (status == GattCommunicationStatus.Success)
@@ -294,17 +294,17 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 }
                 else if (status == GattCommunicationStatus.Unreachable)
                 {
-                    var ignored = await new MessageDialog("Please check your device settings.", "Device is unreachable").ShowAsync();
+                    await new MessageDialog("Please check your device settings.", "Device is unreachable").ShowAsync();
                 }
                 else
                 {
-                    var ignored = await new MessageDialog("An unknown error occurred.", "Error").ShowAsync();
+                    await new MessageDialog("An unknown error occurred.", "Error").ShowAsync();
                 }
             }
             catch (Exception ex)
             {
                 Log_List(ex.Message);
-                var ignored = await new MessageDialog("Please check your device settings", "Device access denied").ShowAsync();
+                await new MessageDialog("Please check your device settings", "Device access denied").ShowAsync();
             }
         }
 
@@ -354,7 +354,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                     deviceConnectionState = false;
                     dispatcherTimer.Stop();
                     dispatcherTimer = null;
-                    var ignored = await new MessageDialog("Please check your device is powered on or bluetooth is turned on.", "Device connection lost").ShowAsync();
+                    await new MessageDialog("Please check your device is powered on or bluetooth is turned on.", "Device connection lost").ShowAsync();
                 }
             }
 
@@ -393,8 +393,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
         /// </summary>
         private void valueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            int rmLength = (int)args.CharacteristicValue.Length;
-            byte[] rmData = new byte[rmLength];
+            byte[] rmData = new byte[args.CharacteristicValue.Length];
             DataReader.FromBuffer(args.CharacteristicValue).ReadBytes(rmData);
             var ignored = CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(
             CoreDispatcherPriority.Normal,
@@ -416,9 +415,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
             try
             {
                 bool frame_found = false;
-                string[] temp = null;
                 string[] out_str;
-                hexString = string.Empty;
                 hexString = BitConverter.ToString(bytes);
                 out_str = hexString.Split('-');
                 // Live-measurement frames are 16 bytes that start with 0xFC (index 0) and end with
@@ -442,8 +439,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                             // RotateArrayRight takes count modulo the array length. The shift is
                             // only right for a 16-element array, because 16-i assumes the frame
                             // length.
-                            temp = RotateArrayRight(out_str, 16-i);
-                            Measure_Data_Parse(temp);
+                            Measure_Data_Parse(RotateArrayRight(out_str, 16-i));
                             frame_found = true;
                             break;
                         }
@@ -466,7 +462,6 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
 
         private void Measure_Data_Parse(string[] str)
         {
-            int num = 0;
             int sum = 0;
             // Index 14 holds the checksum. It is the low byte of the sum of bytes 1 through 10,
             // compared as two uppercase hex digits. For example, if bytes 1..10 add up to 0x1A3,
@@ -474,8 +469,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
             string checksome = str[14];
             for (int i = 1; i <= 10; i++)
             {
-                num = int.Parse(str[i], System.Globalization.NumberStyles.AllowHexSpecifier);
-                sum += num;
+                sum += int.Parse(str[i], System.Globalization.NumberStyles.AllowHexSpecifier);
                 sum &= 0xff;
             }
             sum &= 0xff;
@@ -546,7 +540,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 if (worng_model)
                 {
                     Set_Default();
-                    var ignored = await new MessageDialog("Chosen device model does not correct, please choose another one.", "Warning").ShowAsync();
+                    await new MessageDialog("Chosen device model does not correct, please choose another one.", "Warning").ShowAsync();
                 }
                 else
                 {
@@ -782,7 +776,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 if (measure_error_count >= 10)
                 {
                     Set_Default();
-                    var ignored = await new MessageDialog("Please check your device settings or mode.", "Data entered is incorrect").ShowAsync();
+                    await new MessageDialog("Please check your device settings or mode.", "Data entered is incorrect").ShowAsync();
                 }
                 else
                 {
@@ -810,9 +804,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
             try
             {
                 bool frame_found = false;
-                string[] temp = null;
                 string[] out_str;
-                hexString = string.Empty;
                 hexString = BitConverter.ToString(bytes);
                 out_str = hexString.Split('-');
                 // Memory-record frames use the same 16-byte layout as live frames, with 0xFD as
@@ -827,8 +819,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                     {
                         if (out_str[i - 1] == "FE" && out_str[i] == "FD")
                         {
-                            temp = RotateArrayRight(out_str, 16 - i);
-                            Memory_Data_Parse(temp);
+                            Memory_Data_Parse(RotateArrayRight(out_str, 16 - i));
                             frame_found = true;
                             break;
                         }
@@ -850,7 +841,6 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
 
         private void Memory_Data_Parse(string[] str)
         {
-            int num = 0;
             int sum = 0;
             int memory_msb = 0;
             int memory_lsb = 0;
@@ -862,8 +852,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
             {
                 if (!(i >= 10 && i <= 11))
                 {
-                    num = int.Parse(str[i], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    sum += num;
+                    sum += int.Parse(str[i], System.Globalization.NumberStyles.AllowHexSpecifier);
                     sum &= 0xff;
                 }
             }
@@ -927,7 +916,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 if (worng_model)
                 {
                     Set_Default();
-                    var ignored = await new MessageDialog("Chosen device model does not correct, please choose another one.", "Warning").ShowAsync();
+                    await new MessageDialog("Chosen device model does not correct, please choose another one.", "Warning").ShowAsync();
                 }
                 else
                 {
@@ -962,7 +951,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                     if (memory_error_count >= 10)
                     {
                         Set_Default();
-                        var ignored = await new MessageDialog("Please check your device settings or mode.", "Data entered is incorrect").ShowAsync();
+                        await new MessageDialog("Please check your device settings or mode.", "Data entered is incorrect").ShowAsync();
                     }
                 }
 
@@ -1045,7 +1034,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
 
         private async void BluetoothButton_Click(object sender, RoutedEventArgs e)
         {
-            var success = await Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
+            await Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
             // Waits five seconds before refreshing after the settings page opens, giving time for
             // a device to be paired. Reset may prompt to save if rows are pending.
             await Task.Delay(TimeSpan.FromSeconds(5));
@@ -1213,7 +1202,7 @@ namespace Pulse_Oximeter_Bluetooth_Connect_2
                 }
                 else
                 {
-                    var ignored = await new MessageDialog("Unable to create directory or file.", "File creation failed").ShowAsync();
+                    await new MessageDialog("Unable to create directory or file.", "File creation failed").ShowAsync();
                 }
             }
             else
